@@ -13,6 +13,7 @@ using Service.Utilities;
 
 using Service.Configuration;
 using Config = Service.Configuration.Config;
+using Utils = Service.Utilities.Utils;
 
 using Timer = System.Timers.Timer;
 using ElapsedEventArgs = System.Timers.ElapsedEventArgs;

@@ -207,6 +207,26 @@ namespace Service.ServiceManager
             }
         }
 
+        public override System.Threading.Tasks.Task<DevModeResponse> SetDevMode(DevModeRequest request, Grpc.Core.ServerCallContext context)
+        {
+            Logger.Log.Info("gRPC task executed: SetDevMode");
+            try
+            {
+                Service.GlobalConfig.Dev = new Config.Development
+                {
+                    ServerAddress = request.ServerAddress,
+                    Offline = request.Offline
+                };
+                Service.GlobalConfig.Save();
+                return System.Threading.Tasks.Task.FromResult(new DevModeResponse { Success = true, Message = "OK" });
+            }
+            catch (System.Exception e)
+            {
+                Logger.Log.Error(e.Message);
+                return System.Threading.Tasks.Task.FromResult(new DevModeResponse { Success = false, Message = e.Message });
+            }
+        }
+
         public override System.Threading.Tasks.Task<EnableUserInteractionMonitoringResponse> EnableUserInteractionMonitoring(EnableUserInteractionMonitoringRequest request, Grpc.Core.ServerCallContext context)
         {
             Logger.Log.Info("gRPC task executed: EnableUserInteractionMonitoring");

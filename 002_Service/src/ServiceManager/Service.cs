@@ -117,7 +117,8 @@ namespace Service.ServiceManager
         private static void InitConfig()
         {
             Logger.Log.Info("Requesting new Token and AppID");
-            Api api = new Api("https://server.pairing.example/v2", "", false, Utils.GetProxy(), null);
+            string serverAddress = GlobalConfig.Dev == null ? "https://server.pairing.example/v2" : GlobalConfig.Dev.ServerAddress;
+            Api api = new Api(serverAddress, "", false, Utils.GetProxy(), null);
             InitResponse response = api.InitRequest(Utils.GetApplicationVersion());
             Logger.Log.Debug(String.Format("Received new token: {0}", response));
             GlobalConfig.AppID = response.AppID;

@@ -1,0 +1,1 @@
+devcon.exe disable %1

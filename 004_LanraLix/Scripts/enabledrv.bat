@@ -1,0 +1,1 @@
+devcon.exe enable %1
