@@ -179,10 +179,12 @@ namespace LanraLix
                 {
                     throw new Exception("[DriverApi.ReadBytes] Pipe is not connected");
                 }
-                // The byte count returned by Read is ignored. A short read leaves the tail of the
-                // buffer zero-filled, and a read that returns 0 bytes keeps the loop spinning
-                // while the pipe still reports connected.
-                _inputPipe.Read(bufferSize, buffer);
+                // A short read leaves the tail of the buffer zero-filled; a read that returns 0
+                // bytes means the driver closed the pipe.
+                if (_inputPipe.Read(bufferSize, buffer) == 0)
+                {
+                    throw new Exception("[DriverApi.ReadBytes] Pipe is not connected");
+                }
             }
             return buffer;
         }
