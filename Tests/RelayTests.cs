@@ -113,13 +113,14 @@ namespace Tests
         }
 
         [Fact]
-        public void AfterResumeTheServiceReconnectsAndRelaysAgain()
+        public void AfterSuspendAndResumeTheServiceReconnectsAndRelaysAgain()
         {
             Pair(ServiceFixture.PairPhone("Pixel"));
             string state = Path.Combine(ServiceFixture.Bin, "Scripts", "devcon.state");
 
-            File.WriteAllText(Path.Combine(ServiceFixture.Bin, "Win32_PowerManagementEvent"), "7");
+            File.WriteAllText(Path.Combine(ServiceFixture.Bin, "Win32_PowerManagementEvent"), "4");
             ServiceFixture.Until(() => File.ReadAllText(state).Trim() == "disabled");
+            File.WriteAllText(Path.Combine(ServiceFixture.Bin, "Win32_PowerManagementEvent"), "7");
             ServiceFixture.Until(() => File.ReadAllText(state).Trim() == "enabled");
 
             ServiceFixture.Until(() =>

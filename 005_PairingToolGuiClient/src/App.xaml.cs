@@ -1,7 +1,6 @@
 using Logger;
 using PairingToolGuiClient.Properties;
 using PairingToolGuiClient.Utilities;
-using SharedUiLayer;
 using System;
 using System.Diagnostics;
 using System.IO;

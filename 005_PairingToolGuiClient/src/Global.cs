@@ -14,6 +14,7 @@ using System.Threading;
 using System.Runtime.Remoting.Messaging;
 using System.Net.NetworkInformation;
 using Utils = Service.Utilities.Utils;
+using Device = ServiceManagerGRPC.Device;
 using ServerApi;
 using PairingToolGuiClient.Properties;
 using System.IO.Pipes;
@@ -213,7 +214,7 @@ namespace PairingToolGuiClient
 
             StartWaitingForPanelToTriggerObr();
 
-            if (Config.DriverStatus.Equals(Config.DriverStatusType.Off))
+            if (Config.DriverStatus.Equals(Config.DriverStatusType.Disabled))
             {
                 Status = ApplicationStatus.Deactive;
                 if (initialInit)

@@ -80,6 +80,12 @@ namespace ServerApi
             }
         }
 
+        public static void SendFeedback(string appId, string email, string description, string logs, string systemInfo)
+        {
+            Send(GetServerAddress(), "POST", "/feedback", null, GetConfiguredProxy(),
+                new { AppID = appId, Email = email, Description = description, Logs = logs, SystemInfo = systemInfo }).Close();
+        }
+
         /// <summary>
         /// The config's Dev.ServerAddress when it is set, else the production address.
         /// </summary>

@@ -1,4 +1,3 @@
-using Service.UsageDataSending;
 using Service.Utilities;
 using System;
 using System.ComponentModel;

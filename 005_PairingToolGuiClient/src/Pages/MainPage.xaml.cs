@@ -3,12 +3,10 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Service.HardwareDriver;
 using Timer = System.Timers.Timer;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using Service.Configuration;
-using Service.Connection;
 using Service.Utilities;
 using Logger;
 using static PairingToolGuiClient.Properties.Resources;
@@ -17,7 +15,6 @@ using UserControl = System.Windows.Controls.UserControl;
 using Window = System.Windows.Window;
 using System.Threading;
 using System.Threading.Tasks;
-using Service.DaldaBexData;
 using System.Windows.Threading;
 
 namespace PairingToolGuiClient.Pages
