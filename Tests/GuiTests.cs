@@ -1,6 +1,8 @@
 using System;
 using GrpcClients;
+using System.IO;
 using PairingToolGuiClient;
+using PairingToolGuiClient.UpdateManager;
 using PairingToolGuiClient.Utilities;
 using Xunit;
 
@@ -21,6 +23,18 @@ namespace Tests
             Assert.Equal("r1", command.RefreshToken);
             Assert.Equal("ann", command.Username);
             Assert.Throws<ArgumentException>(() => CommandParser.Parse("daldabexpairingtool://login?access_token=a&refresh_token=r1"));
+        }
+
+        [Fact]
+        public void ANewerVersionIsFoundAndItsInstallerDownloaded()
+        {
+            File.Delete("setup.exe");
+
+            Assert.True(Updater.HasNewer());
+            Updater.Download();
+
+            Assert.Equal(File.ReadAllText("xunit.runner.json"), File.ReadAllText("setup.exe"));
+            File.Delete("setup.exe");
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace Tests
                 $"<?xml version=\"1.0\"?><Config><Dev><ServerAddress>{ServerAddress}</ServerAddress><Offline>false</Offline></Dev></Config>");
 
             var listening = new ManualResetEventSlim();
-            _server = new Process { StartInfo = new ProcessStartInfo("node", $"\"{Path.Combine(Root, "stubs", "pairing-server", "server.js")}\" 5090") { UseShellExecute = false, RedirectStandardOutput = true } };
+            _server = new Process { StartInfo = new ProcessStartInfo("node", $"\"{Path.Combine(Root, "stubs", "pairing-server", "server.js")}\" 5090 2.0.0 xunit.runner.json") { UseShellExecute = false, RedirectStandardOutput = true } };
             _server.OutputDataReceived += (sender, e) => listening.Set();
             _server.Start();
             _server.BeginOutputReadLine();
