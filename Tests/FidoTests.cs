@@ -10,7 +10,7 @@ namespace Tests
 
         internal static CtapHid Request(byte[] channel, byte command, string payloadHex)
         {
-            byte[] payload = Enumerable.Range(0, payloadHex.Length / 2).Select(i => System.Convert.ToByte(payloadHex.Substring(2 * i, 2), 16)).ToArray();
+            byte[] payload = Hex.ToBytes(payloadHex);
             return new CtapHid(channel, command, (byte)(payload.Length >> 8), (byte)payload.Length, payload);
         }
 

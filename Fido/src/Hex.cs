@@ -2,7 +2,8 @@ using System;
 
 namespace Fido.CTAP
 {
-    internal static class Hex
+    /// <summary>Hex text of bytes and back; spaces in the text are ignored.</summary>
+    public static class Hex
     {
         public static string FromBytes(byte[] bytes)
         {

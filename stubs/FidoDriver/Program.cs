@@ -4,7 +4,6 @@
 // reassembled, as hex (channel, command, length, data).
 // Usage: mono FidoDriver.exe [DEVCON_STATE_FILE]
 using System;
-using System.Linq;
 using Fido.CTAP;
 
 namespace FidoDriver
@@ -34,8 +33,8 @@ namespace FidoDriver
                 }
                 try
                 {
-                    byte[] payload = ToBytes(fields.Length > 2 ? fields[2].Replace(" ", "") : "");
-                    var request = new CtapHid(ToBytes(fields[0]), Convert.ToByte(fields[1], 16), (byte)(payload.Length >> 8), (byte)payload.Length, payload);
+                    byte[] payload = Hex.ToBytes(fields.Length > 2 ? fields[2] : "");
+                    var request = new CtapHid(Hex.ToBytes(fields[0]), Convert.ToByte(fields[1], 16), (byte)(payload.Length >> 8), (byte)payload.Length, payload);
                     driver.Send(request);
                     Console.WriteLine("-> " + request);
                 }
@@ -45,11 +44,6 @@ namespace FidoDriver
                 }
             }
             driver.RemovePipeEntries();
-        }
-
-        private static byte[] ToBytes(string hex)
-        {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
         }
     }
 }

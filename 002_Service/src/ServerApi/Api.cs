@@ -65,7 +65,7 @@ namespace ServerApi
 
         public static string GetLastVersion()
         {
-            return Request<VersionResponse>(GetServerAddress(), "GET", "/version", null, GetConfiguredProxy()).Version;
+            return Request<VersionResponse>(GetServerAddress(), "GET", "/version", null, Service.Utilities.Utils.GetProxy()).Version;
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace ServerApi
         /// </summary>
         public static void DownloadLatestVersion()
         {
-            using (var response = Send(GetServerAddress(), "GET", "/installer", null, GetConfiguredProxy(), null))
+            using (var response = Send(GetServerAddress(), "GET", "/installer", null, Service.Utilities.Utils.GetProxy(), null))
             using (var file = File.Create("setup.exe"))
             {
                 response.GetResponseStream().CopyTo(file);
@@ -82,7 +82,7 @@ namespace ServerApi
 
         public static void SendFeedback(string appId, string email, string description, string logs, string systemInfo)
         {
-            Send(GetServerAddress(), "POST", "/feedback", null, GetConfiguredProxy(),
+            Send(GetServerAddress(), "POST", "/feedback", null, Service.Utilities.Utils.GetProxy(),
                 new { AppID = appId, Email = email, Description = description, Logs = logs, SystemInfo = systemInfo }).Close();
         }
 
@@ -93,11 +93,6 @@ namespace ServerApi
         {
             Config config = Config.Load();
             return config.Dev != null && !String.IsNullOrEmpty(config.Dev.ServerAddress) ? config.Dev.ServerAddress.TrimEnd('/') : PRODUCTION_SERVER_ADDRESS;
-        }
-
-        private static ProxyConfig GetConfiguredProxy()
-        {
-            return Service.Utilities.Utils.GetProxy();
         }
 
         internal static T Request<T>(string serverAddress, string method, string path, string token, ProxyConfig proxy, object body = null)
