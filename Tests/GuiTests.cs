@@ -54,12 +54,32 @@ namespace Tests
                 Assert.Equal("Pixel", Global.Config.PairedDevice.Model);
                 Assert.Equal("token-1", Global.Config.OBR.AccessToken);
                 Assert.Equal(ServiceFixture.ServerAddress, Global.Config.Dev.ServerAddress);
+
+                ServiceManagerGrpcApi.UpdateDeviceInfo(new ServiceManagerGRPC.Device { DeviceID = "null" });
+                Utils.UpdateGlobalConfigs();
+                Assert.Null(Global.Config.PairedDevice);
                 Assert.Equal(1, changes);
             }
             finally
             {
                 Global.PairedDeviceChangedEventHandler -= onChange;
                 ServiceManagerGrpcApi.DisableOBR();
+            }
+        }
+
+        [Fact]
+        public void UpdateGlobalConfigsKeepsTheConfigWhenTheServiceDoesNotAnswer()
+        {
+            var config = Global.Config;
+            ServiceManagerGrpcApi.SetPort(1);
+            try
+            {
+                Utils.UpdateGlobalConfigs();
+                Assert.Same(config, Global.Config);
+            }
+            finally
+            {
+                ServiceManagerGrpcApi.Init();
             }
         }
     }

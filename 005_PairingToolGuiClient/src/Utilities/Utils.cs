@@ -67,12 +67,22 @@ namespace PairingToolGuiClient.Utilities
 
         /// <summary>
         /// Fills Global.Config from the service's configuration (the proxy from the config file,
-        /// which the service does not report) and raises PairedDeviceChangedEventHandler when the
-        /// paired phone changed.
+        /// which the service does not report) and raises PairedDeviceChangedEventHandler when a
+        /// phone is paired and it is another than before. When the service does not answer, the
+        /// failure is logged and Global.Config stays as it was.
         /// </summary>
         public static void UpdateGlobalConfigs()
         {
-            ServiceManagerConfig config = ServiceManagerGrpcApi.GetConfig();
+            ServiceManagerConfig config;
+            try
+            {
+                config = ServiceManagerGrpcApi.GetConfig();
+            }
+            catch (Exception e)
+            {
+                Log.Error("Failed to get the configurations. Error: " + e.Message);
+                return;
+            }
             string previousDeviceId = Global.Config?.PairedDevice?.DeviceID;
 
             Global.Config = new Config
@@ -102,7 +112,7 @@ namespace PairingToolGuiClient.Utilities
                 }
             };
 
-            if (previousDeviceId != Global.Config.PairedDevice?.DeviceID)
+            if (Global.Config.PairedDevice != null && previousDeviceId != Global.Config.PairedDevice.DeviceID)
             {
                 Global.PairedDeviceChangedEventHandler?.Invoke(null, EventArgs.Empty);
             }
