@@ -2,6 +2,7 @@
 // NotImplementedException). Only the members the service calls. The watcher raises EventArrived
 // with EventType N when a file named after the event class (for example
 // Win32_PowerManagementEvent) holding N appears beside the program; the file is then removed.
+// Other content is logged and ignored.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,9 +74,14 @@ namespace System.Management
             }
             string text = File.ReadAllText(_triggerFile).Trim();
             File.Delete(_triggerFile);
+            if (!ushort.TryParse(text, out ushort eventType))
+            {
+                Logger.Log.Warn($"[WMI stand-in] {_triggerFile} held \"{text}\", not an event number: ignored");
+                return;
+            }
 
             var newEvent = new ManagementBaseObject();
-            newEvent.Properties.Add("EventType", ushort.Parse(text));
+            newEvent.Properties.Add("EventType", eventType);
             EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = newEvent });
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the pairing server and the phone (which can't be had here): the HTTP calls of
 // ServerApi.Api and the socket relay of ServerApi.SocketIO, with simulated phones that pair by
-// "scanning" a pairing link and answer each relayed CTAP-BLE request.
+// "scanning" a pairing link and answer each relayed CTAP-BLE request. Only the tokens that
+// /register handed out are taken.
 // Usage: node server.js PORT [VERSION] [INSTALLER_FILE]
 const http = require('http');
 const crypto = require('crypto');
@@ -11,9 +12,18 @@ const [port, version = '1.0.0', installer] = process.argv.slice(2);
 const apps = new Map();   // token -> AppID
 const codes = new Map();  // one-time pairing code -> token of the app that showed it
 const phones = new Map(); // DeviceID -> { token, Model, Name, PairedTime }
-const feedback = [];
 
 const newId = (bytes) => crypto.randomBytes(bytes).toString('hex');
+const hex = (text) => Buffer.from(text).toString('hex');
+// A CTAP-BLE MSG frame (CMD, LEN, data) around the given data in hex.
+const msg = (data) => '83' + (data.length / 2).toString(16).padStart(4, '0') + data;
+
+// The phone's own GetInfo, sent with each answer as a MSG with status OK and the CBOR map:
+// versions, extensions, the phone's AAGUID, options (a PIN is set: clientPin) and message size.
+const option = (name, value) => (0x60 + name.length).toString(16) + hex(name) + value;
+const phoneGetInfo = msg('00a5' + '018168' + hex('FIDO_2_0') + '02816b' + hex('hmac-secret') + '0350' + newId(16) +
+  '04a5' + option('rk', 'f5') + option('up', 'f5') + option('uv', 'f5') + option('plat', 'f4') + option('clientPin', 'f5') +
+  '05190800');
 
 function reply(res, status, body) {
   res.writeHead(status, { 'Content-Type': 'application/json' });
@@ -33,8 +43,7 @@ function lastPhoneOf(token) {
 // The phone's answer to a CTAP-BLE MSG request (CMD, LEN, subcommand, CBOR parameters):
 // a MSG with status OK followed by the request's CBOR parameters.
 function phoneAnswer(message) {
-  const data = '00' + message.slice(8);
-  return '83' + (data.length / 2).toString(16).padStart(4, '0') + data;
+  return msg('00' + message.slice(8));
 }
 
 const routes = {
@@ -70,7 +79,6 @@ const routes = {
   },
   'GET /version': () => [200, { Version: version }],
   'POST /feedback': (req, body) => {
-    feedback.push(body);
     console.log(`feedback stored: ${JSON.stringify(body)}`);
     return [200, {}];
   },
@@ -82,6 +90,9 @@ const server = http.createServer((req, res) => {
   req.on('end', () => {
     const path = req.url.split('?')[0];
     const paired = path.match(/^\/devices\/([^/]+)\/paired$/);
+    if ((path === '/qrcode' || path === '/devices/last' || paired) && !apps.has(req.headers.authorization)) {
+      return reply(res, 401, { Error: 'unknown token' });
+    }
     if (req.method === 'GET' && paired) {
       const phone = phones.get(decodeURIComponent(paired[1]));
       return reply(res, 200, { Paired: !!phone && phone.token === req.headers.authorization });
@@ -100,16 +111,21 @@ const server = http.createServer((req, res) => {
 const io = new Server(server);
 io.on('connection', (socket) => {
   const { token, deviceId } = socket.handshake.query;
+  if (!apps.has(token)) {
+    console.log('socket refused: unknown token');
+    return socket.disconnect(true);
+  }
   console.log(`socket connected (app ${apps.get(token)}, device ${deviceId || 'none'})`);
   socket.on('request', (request, ack) => {
-    // A paired phone receives requests for its DeviceID; in OBR mode any phone does.
-    const phone = request.OBRToken ? phones.size > 0 : phones.has(request.DeviceID);
+    // A phone receives the requests for its DeviceID when it is paired with this socket's app;
+    // in OBR mode any phone does.
+    const phone = request.OBRToken ? phones.size > 0 : phones.get(request.DeviceID)?.token === token;
     console.log(`request ${request.RequestID} ${request.Message} proximity ${request.ProximityID} ` +
       `channel ${request.ChannelID} ${request.OBRToken ? 'OBR ' + request.OBRToken : 'device ' + request.DeviceID}: ` +
       (phone ? 'delivered' : 'not delivered'));
     if (ack) ack(phone);
     if (phone && request.Message.slice(0, 2).toLowerCase() === '83') {
-      setTimeout(() => socket.emit('response', { RequestID: request.RequestID, Data: phoneAnswer(request.Message), GetInfo: '' }), 300);
+      setTimeout(() => socket.emit('response', { RequestID: request.RequestID, Data: phoneAnswer(request.Message), GetInfo: phoneGetInfo }), 300);
     }
   });
   socket.on('disconnect', () => console.log('socket disconnected'));
