@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Fido.CTAP;
 using GrpcClients;
@@ -38,6 +39,14 @@ namespace Tests
             return _service.NextAnswer(1500);
         }
 
+        /// <summary>Sends Init until it is answered, so the socket is up; the channel it gives.</summary>
+        private byte[] Channel()
+        {
+            CtapHid init = null;
+            ServiceFixture.Until(() => (init = Init()) != null);
+            return init.Data.Skip(8).Take(4).ToArray();
+        }
+
         [Fact]
         public void InitGetInfoAndMakeCredentialGoThroughThePhone()
         {
@@ -67,9 +76,38 @@ namespace Tests
         [Fact]
         public void InitIsIgnoredWhenNothingIsPairedAndOBRIsOff()
         {
+            Pair(ServiceFixture.PairPhone("Pixel"));
+            Channel();
             Pair("null");
 
             Assert.Null(Init());
+        }
+
+        [Fact]
+        public void WithOBRAndNoPairedPhoneARequestGoesToThePhoneWithTheOBRToken()
+        {
+            ServiceFixture.PairPhone("Pixel");
+            Pair("null");
+            ServiceManagerGrpcApi.EnableOBR("obr-token", "ann");
+            byte[] channel = Channel();
+
+            _service.Driver.Send(Request(channel, CtapHidUtils.Cbor, MakeCredential(0x33)));
+
+            Assert.Equal("00" + MakeCredential(0x33).Substring(2), _service.NextAnswer().ToString().Substring(14));
+            ServiceManagerGrpcApi.DisableOBR();
+        }
+
+        [Fact]
+        public void AfterARelayedRequestGetInfoAnswersWithThePhonesGetInfo()
+        {
+            Pair(ServiceFixture.PairPhone("Pixel"));
+            byte[] channel = Channel();
+            _service.Driver.Send(Request(channel, CtapHidUtils.Cbor, MakeCredential(0x11)));
+            Assert.NotNull(_service.NextAnswer());
+
+            _service.Driver.Send(Request(channel, CtapHidUtils.Cbor, "04"));
+
+            Assert.Contains(Hex.FromBytes(Encoding.ASCII.GetBytes("clientPin")), _service.NextAnswer().ToString());
         }
 
         [Fact]

@@ -43,18 +43,6 @@ namespace Fido.CTAP
             return new CtapHid(channelId, ToHidCommand(Command), (byte)(Data.Length >> 8), (byte)Data.Length, Data);
         }
 
-        internal static byte FromHidCommand(byte hidCommand)
-        {
-            switch (hidCommand)
-            {
-                case CtapHidUtils.Cancel: return Cancel;
-                case CtapHidUtils.Keepalive: return Keepalive;
-                case CtapHidUtils.Ping: return Ping;
-                case CtapHidUtils.Error: return Error;
-                default: return Msg;
-            }
-        }
-
         private static byte ToHidCommand(byte bleCommand)
         {
             switch (bleCommand)

@@ -92,11 +92,11 @@ namespace Fido.CTAP
         }
 
         /// <summary>
-        /// The same message framed for CTAP over BLE.
+        /// The same CTAPHID_CBOR request framed for CTAP over BLE, as a MSG.
         /// </summary>
         public CtapBle ToFidoBle()
         {
-            return new CtapBle(CtapBle.FromHidCommand(Command), Data);
+            return new CtapBle(CtapBle.Msg, Data);
         }
 
         public override string ToString()
