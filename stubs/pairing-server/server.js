@@ -103,8 +103,12 @@ const server = http.createServer((req, res) => {
     }
     const route = routes[`${req.method} ${path}`];
     if (!route) return reply(res, 404, { Error: 'not found' });
-    const [status, body] = route(req, raw ? JSON.parse(raw) : {});
-    reply(res, status, body);
+    try {
+      const [status, body] = route(req, raw ? JSON.parse(raw) : {});
+      reply(res, status, body);
+    } catch (e) {
+      reply(res, 400, { Error: `unreadable request: ${e.message}` });
+    }
   });
 });
 
