@@ -26,15 +26,24 @@ namespace Tests
         }
 
         [Fact]
-        public void ANewerVersionIsFoundAndItsInstallerDownloaded()
+        public void ANewerVersionIsFoundAndItsInstallerDownloadedAndRunFromAnyCurrentFolder()
         {
-            File.Delete("setup.exe");
+            string installer = Path.Combine(ServiceFixture.Bin, "setup.exe");
+            File.Delete(installer);
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            try
+            {
+                Assert.True(Updater.HasNewer());
+                Updater.Download();
 
-            Assert.True(Updater.HasNewer());
-            Updater.Download();
-
-            Assert.Equal(File.ReadAllText("xunit.runner.json"), File.ReadAllText("setup.exe"));
-            File.Delete("setup.exe");
+                Assert.Equal(File.ReadAllText(Path.Combine(ServiceFixture.Bin, "xunit.runner.json")), File.ReadAllText(installer));
+                Updater.Install();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = ServiceFixture.Bin;
+                File.Delete(installer);
+            }
         }
 
         [Fact]

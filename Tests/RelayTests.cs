@@ -94,6 +94,10 @@ namespace Tests
             _service.Driver.Send(Request(channel, CtapHidUtils.Cbor, MakeCredential(0x33)));
 
             Assert.Equal("00" + MakeCredential(0x33).Substring(2), _service.NextAnswer().ToString().Substring(14));
+
+            _service.Driver.Send(Request(channel, CtapHidUtils.Cancel, ""));
+            Assert.EndsWith("9000012d", _service.NextAnswer().ToString());
+            ServiceFixture.Until(() => _service.ServerLog.Any(line => line != null && line.Contains(" BE0000 ") && line.Contains("OBR obr-token: delivered")), 3000);
             ServiceManagerGrpcApi.DisableOBR();
         }
 

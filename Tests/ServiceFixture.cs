@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -28,6 +29,8 @@ namespace Tests
 
         private readonly Process _server;
         public VirtualDriver Driver { get; }
+        /// <summary>What the pairing server stand-in printed, such as each request it relayed.</summary>
+        public ConcurrentQueue<string> ServerLog { get; } = new ConcurrentQueue<string>();
 
         public ServiceFixture()
         {
@@ -39,7 +42,7 @@ namespace Tests
 
             var listening = new ManualResetEventSlim();
             _server = new Process { StartInfo = new ProcessStartInfo("node", $"\"{Path.Combine(Root, "stubs", "pairing-server", "server.js")}\" 5090 2.0.0 xunit.runner.json") { UseShellExecute = false, RedirectStandardOutput = true } };
-            _server.OutputDataReceived += (sender, e) => listening.Set();
+            _server.OutputDataReceived += (sender, e) => { ServerLog.Enqueue(e.Data); listening.Set(); };
             _server.Start();
             _server.BeginOutputReadLine();
             listening.Wait(10000);

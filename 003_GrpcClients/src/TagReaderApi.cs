@@ -138,25 +138,25 @@ namespace GrpcClients
         /// </summary>
         public static string Read()
         {
+            string tagID;
             s_instance._mutex.WaitOne();
 
             try
             {
-                s_instance._tagID = s_instance._ReadTagID();
+                tagID = s_instance._tagID = s_instance._ReadTagID();
                 Log.Info($"[TagReaderApi.Read] {s_instance._tagID}");
 
             }catch(Exception ex)
             {
                 Log.Error($"[TagReaderApi.Read] {ex}");
+                tagID = s_instance._tagID;
             }
             finally
             {
                 s_instance._mutex.ReleaseMutex();
             }
 
-            // Read after releasing the mutex, so a concurrent Read or the timer may already have
-            // changed it.
-            return s_instance._tagID;
+            return tagID;
         }
 
 

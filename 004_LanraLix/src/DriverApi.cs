@@ -96,6 +96,7 @@ namespace LanraLix
                 }
                 catch (Exception e)
                 {
+                    _inputPipe.Close();
                     Logger.Log.Error("Something went wrong in connecting to Input Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true;
                     continue;
@@ -105,6 +106,7 @@ namespace LanraLix
                     _inputPipe.Write(recvData);
                 }catch(Exception e)
                 {
+                    _inputPipe.Close();
                     Logger.Log.Error("Something went wrong in writing init response to Input Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true; 
                     continue;
@@ -115,6 +117,7 @@ namespace LanraLix
                     if (!_outputPipe.Connect(5000))
                     {
                         _outputPipe.Close();
+                        _inputPipe.Close();
                         Logger.Log.Error("Could not connect to the Output Pipe.\nReconnecting to the driver...");
                         needToManuallyLoadDriver = true;
                         continue;
@@ -122,6 +125,8 @@ namespace LanraLix
                 }
                 catch (Exception e)
                 {
+                    _outputPipe.Close();
+                    _inputPipe.Close();
                     Logger.Log.Error("Something went wrong in connecting to Output Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true;
                     continue;
@@ -133,6 +138,8 @@ namespace LanraLix
                 }
                 catch (Exception e)
                 {
+                    _outputPipe.Close();
+                    _inputPipe.Close();
                     Logger.Log.Error("Something went wrong in writing init response to Output Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true;
                     continue;
@@ -342,6 +349,7 @@ namespace LanraLix
 
             string deviceStatus;
             deviceStatus = p.StandardOutput.ReadToEnd();
+            p.Close();
 
 
             if (deviceStatus.Contains(Constants.DriverStringName))
@@ -376,6 +384,7 @@ namespace LanraLix
 
             string deviceStatus;
             deviceStatus = p.StandardOutput.ReadToEnd();
+            p.Close();
 
             // Defaults to enabled. Only the exact text "Device is disabled" turns this false, so a
             // missing device also reports true.

@@ -47,8 +47,11 @@ namespace PairingToolGuiClient
                 {
                     if (!IsRunningAsAdmin())
                     {
-                        // Launches an elevated copy with the same first argument.
+                        // Launches an elevated copy with the same first argument, which takes
+                        // over from the running copy; this copy exits.
                         RestartAsAdmin(e.Args[0]);
+                        Current.Shutdown();
+                        return;
                     }
 
                     using (var client = new NamedPipeClientStream(".", "PairingToolTemporaryNamedPipe", PipeDirection.Out))
@@ -67,6 +70,7 @@ namespace PairingToolGuiClient
                 else
                 {
                     Current.Shutdown();
+                    return;
                 }
             }
 
@@ -105,7 +109,7 @@ namespace PairingToolGuiClient
             {
                 FileName = Process.GetCurrentProcess().MainModule.FileName,
                 Verb = "runas",
-                Arguments = string.Join(" ", new[] { args })
+                Arguments = "\"" + args + "\""
             };
 
             try

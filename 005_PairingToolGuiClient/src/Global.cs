@@ -208,6 +208,8 @@ namespace PairingToolGuiClient
 
                         }
                     }
+                    // An Api made while the token was empty is dropped, so the next one has it.
+                    _api = null;
                 });
             }
             Log.Info("Configs loaded.");
@@ -353,6 +355,10 @@ namespace PairingToolGuiClient
                     "\n" + "Please check your internet connection and try again in a few minutes.",
                     "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Utilities.Utils.UpdateGlobalConfigs();
+                // Without a downloaded installer there is nothing to run.
+                Downloading = false;
+                Status = Status == ApplicationStatus.Downloading ? status : Status;
+                return;
             }
             try
             {

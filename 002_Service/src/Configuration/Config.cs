@@ -29,7 +29,7 @@ namespace Service.Configuration
 
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));
-                FileStream stream = new FileStream(Config.GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
+                using FileStream stream = new FileStream(Config.GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
                 var config = (Config)serializer.Deserialize(stream);
                 stream.Close();
                 stream.Dispose();
@@ -61,7 +61,7 @@ namespace Service.Configuration
             if (config == null)
                 return false;
 
-            return Token == config.Token && PairedDevice == config.PairedDevice && OBR == config.OBR && AppID == config.AppID;
+            return Token == config.Token && PairedDevice == config.PairedDevice && OBR == config.OBR && AppID == config.AppID && ServerPublicKey == config.ServerPublicKey;
         }
 
         public override int GetHashCode()

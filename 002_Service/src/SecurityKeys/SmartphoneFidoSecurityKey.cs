@@ -391,9 +391,8 @@ namespace Service.SecurityKeys
                 getInfoByte = Utils.StringToByteArray(getInfo.Substring(6));
             }
 
-            // 0x90 is sent as the command byte. The payload length is cast to a byte, so a payload
-            // over 255 bytes would wrap.
-            GetInfoResponse = new CtapHid(_channelID, (byte)0x90, (byte)0, (byte)getInfoByte.Length, getInfoByte);
+            // 0x90 is sent as the command byte, then the payload length in two bytes.
+            GetInfoResponse = new CtapHid(_channelID, (byte)0x90, (byte)(getInfoByte.Length >> 8), (byte)getInfoByte.Length, getInfoByte);
         }
 
         /// <summary>
@@ -541,15 +540,16 @@ namespace Service.SecurityKeys
         {
             string channelIdString = BitConverter.ToString(request.ChannelId).Replace("-", "");
             CtapBle bleRequest = request.ToFidoBle();
+            // Incremented here, on the driver's read thread, before the background send, so a
+            // reply can't arrive ahead of its ID.
+            ushort requestID = ++_requestID;
 
             if (Utils.IsObrActive())
             {
-                // _requestID is incremented inside the background task. A reply that arrives
-                // before the increment would fail the ID match and be dropped.
                 Task.Run(() => 
                 _api.SocketIO.Send(new SocketRequest
                 {
-                    RequestID = ++_requestID,
+                    RequestID = requestID,
                     DeviceID = null,
                     Message = bleRequest.ToString(),
                     OBRToken = ServiceManager.Service.GlobalConfig.OBR.AccessToken,
@@ -562,7 +562,7 @@ namespace Service.SecurityKeys
                 Task.Run(() =>
                     _api.SocketIO.Send(new SocketRequest
                     {
-                        RequestID = ++_requestID,
+                        RequestID = requestID,
                         DeviceID = ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
                         Message = bleRequest.ToString(),
                         OBRToken = null,
@@ -621,6 +621,7 @@ namespace Service.SecurityKeys
 
         private void SendCancelToServer(CtapHid request)
         {
+            ushort requestID = ++_requestID;
             Task.Run(() =>
             {
                 Logger.Log.Info($"Sending cancel to the server. Task id: {_requestID}");
@@ -633,10 +634,10 @@ namespace Service.SecurityKeys
                     // cancelled request is dropped.
                     _api.SocketIO.Send(new SocketRequest
                     {
-                        RequestID = ++_requestID,
-                        DeviceID = ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
+                        RequestID = requestID,
+                        DeviceID = Utils.IsObrActive() ? null : ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
                         Message = CANCEL_REQUEST,
-                        OBRToken = null,
+                        OBRToken = Utils.IsObrActive() ? ServiceManager.Service.GlobalConfig.OBR.AccessToken : null,
                         ProximityID = null,
                         ChannelID = channelIdString
                     }, false);

@@ -69,12 +69,12 @@ namespace ServerApi
         }
 
         /// <summary>
-        /// Saves the latest installer as setup.exe in the current folder.
+        /// Saves the latest installer as setup.exe beside the program, where its updater runs it.
         /// </summary>
         public static void DownloadLatestVersion()
         {
             using (var response = Send(GetServerAddress(), "GET", "/installer", null, Service.Utilities.Utils.GetProxy(), null))
-            using (var file = File.Create("setup.exe"))
+            using (var file = File.Create(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "setup.exe")))
             {
                 response.GetResponseStream().CopyTo(file);
             }

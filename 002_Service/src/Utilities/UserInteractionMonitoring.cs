@@ -100,8 +100,7 @@ namespace Service.Utilities
         }
 
         /// <summary>
-        /// The pipe is closed only when the finalizer runs, so each instance keeps its connection
-        /// open until garbage collection.
+        /// Closes the pipe of an instance that was not closed before.
         /// </summary>
         ~UserInteractionMonitoring()
         {
@@ -148,8 +147,8 @@ namespace Service.Utilities
         }
 
         /// <summary>
-        /// Opens a fresh pipe connection for a single reading. It returns null if connecting or
-        /// reading fails.
+        /// Opens a fresh pipe connection for a single reading, and closes it. It returns null if
+        /// connecting or reading fails.
         /// </summary>
         public static uint? GetUserIdleTime()
         {
@@ -158,6 +157,7 @@ namespace Service.Utilities
             {                
                 UserInteractionMonitoring userInteractionMonitoring = new UserInteractionMonitoring();
                 idleTime = userInteractionMonitoring.GetUserIdleTicks();
+                userInteractionMonitoring._pipeClient.Close();
             }
             catch(Exception e)
             {
@@ -255,6 +255,7 @@ namespace Service.Utilities
             CloseHandle(hUserToken);
 
             STARTUPINFO si = new STARTUPINFO();
+            si.cb = (uint)Marshal.SizeOf(si);
             PROCESS_INFORMATION pi;
             // Passed as a non-empty command line next to the explicit application path.
             String lpCL = " ";
@@ -270,8 +271,8 @@ namespace Service.Utilities
                 throw new Exception($"CreateProcessAsUser failed with error code: {Marshal.GetLastWin32Error()}"); 
             }
 
-            // Only the token handle is closed. The process and thread handles in pi are never
-            // closed here.
+            CloseHandle(pi.hProcess);
+            CloseHandle(pi.hThread);
             CloseHandle(hProcess);
         }
 

@@ -100,7 +100,7 @@ namespace Service.Utilities
             {
                 if (proxyConfig == null)
                 {
-                    Ping pinger = new Ping();
+                    using Ping pinger = new Ping();
                     string host = "8.8.8.8";
                     byte[] buffer = new byte[32];
                     int timeout = 3500;

@@ -158,9 +158,7 @@ namespace PairingToolGuiClient.Pages
         {
             if (Global.Status == ApplicationStatus.Active)
             {
-                // PairedDevice is dereferenced without a null check here, unlike
-                // UpdateApplicationStatusText.
-                if (String.IsNullOrEmpty(Global.Config.PairedDevice.Model))
+                if (String.IsNullOrEmpty(Global.Config.PairedDevice?.Model))
                 {
                     SetStatusText( Properties.Resources.NoSmartphoneStatus, "#FFCCCCCC");
                 }
@@ -327,6 +325,7 @@ namespace PairingToolGuiClient.Pages
             // The switch stays disabled until the operation settles, which keeps a second click
             // from queuing behind the mutex.
             ToggleButton.IsEnabled = false;
+            var status = Global.Status;
 
             try
             {
@@ -345,14 +344,13 @@ namespace PairingToolGuiClient.Pages
                     await Task.Delay(3000);
                     
                     ToggleButtonLoadingGif.Visibility = Visibility.Collapsed;
-                    // On the enable path the switch is usable again before Init runs, so the user
-                    // can toggle while the paired device is still being checked.
-                    ToggleButton.IsEnabled = true;
 
                     Global.Status = ApplicationStatus.CheckingThePairedDevice;
                     // Init runs off the UI thread under CheckingThePairedDevice.
                     // UpdateToggleButton treats that status like Active and keeps the switch on.
                     await Task.Run(() => Global.Init(false, true));
+                    // The switch is usable again only once the paired device has been checked.
+                    ToggleButton.IsEnabled = true;
                 }
                 else
                 {
@@ -372,6 +370,13 @@ namespace PairingToolGuiClient.Pages
             {
                 Log.Error($"Error while toggling driver state: {ex}");
                 MessageBox.Show("Failed to change the application status!\nPlease make sure DaldaBex Pairing Tool service is running.\nError: " + ex.Message, "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
+                // The status, and with it the switch, goes back to what it was before the click.
+                if (Global.Status == ApplicationStatus.Enabling || Global.Status == ApplicationStatus.Disabling)
+                {
+                    Global.Status = status;
+                }
+                ToggleButtonLoadingGif.Visibility = Visibility.Collapsed;
+                ToggleButton.IsEnabled = true;
             }
             finally
             {

@@ -166,6 +166,7 @@ namespace PairingToolGuiClient.Pages
                             catch (Exception err)
                             {
                                 Logger.Log.Error("Failed to enable the driver. Error: " + err.Message);
+                                MessageBox.Show("Failed to enable Pairing Tool!\nPlease make sure DaldaBex Pairing Tool service is running.\nError: " + err.Message, "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
                             }
                         }
                     }

@@ -43,7 +43,7 @@ namespace PairingToolGuiClient.UpdateManager
             var path = "setup.exe";
             var curPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (!File.Exists(path))
+            if (!File.Exists(Path.Combine(curPath, path)))
                 throw new Exception($"File {path} not found!");
 
             var process = new Process
@@ -60,6 +60,7 @@ namespace PairingToolGuiClient.UpdateManager
                 }
             };
             process.Start();
+            process.Dispose();
         }
     }
 }
