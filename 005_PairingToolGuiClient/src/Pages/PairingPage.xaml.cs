@@ -243,18 +243,18 @@ namespace PairingToolGuiClient.Pages
         {
             try
             {
-                QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                using QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 // A null link yields null without an error box, because UpdateQR has already
                 // reported the failure.
                 if (qrLink == null)
                     return null;
                 // ECC level Q lets the code still scan with roughly a quarter of it damaged.
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(qrLink, QRCodeGenerator.ECCLevel.Q);
-                QRCode qrCode = new QRCode(qrCodeData);
+                using QRCodeData qrCodeData = qrGenerator.CreateQrCode(qrLink, QRCodeGenerator.ECCLevel.Q);
+                using QRCode qrCode = new QRCode(qrCodeData);
                 // Each QR module is drawn as 20 x 20 pixels; a 25-module code gives a 500-pixel
                 // bitmap, scaled to 250 by the Image.
                 int pixelsPerModule = 20;
-                Bitmap qrCodeImage = qrCode.GetGraphic(pixelsPerModule);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(pixelsPerModule);
 
                 //Once you have the Bitmap object, you can load it to a BitmapImage
                 //using the following block of code. However, the conversion fails

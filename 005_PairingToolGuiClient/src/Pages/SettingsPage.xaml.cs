@@ -341,41 +341,51 @@ namespace PairingToolGuiClient.Pages
         /// <summary>
         /// Runs after the switch has already changed, so IsChecked holds the state the user asked
         /// for. The configuration is updated only when the service reports success. On failure the
-        /// switch keeps its new position until the page loads again.
+        /// switch goes back to the stored setting.
         /// </summary>
         private void UserInteractionMonitoringToggleButtonClick(object sender, RoutedEventArgs e)
         {
-            if (UserInteractionMonitoringToggleButton.IsChecked == true)
+            try
             {
-                // The string argument is passed to the service as given. Its meaning is defined on
-                // the service side.
-                if (GrpcClients.ServiceManagerGrpcApi.EnableUserInteractionMonitoring("30000").success)
+                if (UserInteractionMonitoringToggleButton.IsChecked == true)
                 {
-                    Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Enabled;
-                    Logger.Log.Info("User interaction monitoring enabled.");
+                    // The string argument is passed to the service as given. Its meaning is defined on
+                    // the service side.
+                    if (GrpcClients.ServiceManagerGrpcApi.EnableUserInteractionMonitoring("30000").success)
+                    {
+                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Enabled;
+                        Logger.Log.Info("User interaction monitoring enabled.");
+                    }
+                    else
+                    {
+                        MessageBox.Show("Failed to enable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        Logger.Log.Error("gRPC failed. Restarting the service.");
+                        // The restart runs in the background so the UI thread is not blocked. The
+                        // message box asks the user to retry after the restart has had time to finish.
+                        Task.Run(() => Utilities.Utils.RestartService());
+                    }
                 }
                 else
                 {
-                    MessageBox.Show("Failed to enable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    Logger.Log.Error("gRPC failed. Restarting the service.");
-                    // The restart runs in the background so the UI thread is not blocked. The
-                    // message box asks the user to retry after the restart has had time to finish.
-                    Task.Run(() => Utilities.Utils.RestartService());
+                    if (GrpcClients.ServiceManagerGrpcApi.DisableUserInteractionMonitoring().success)
+                    {
+                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Disabled;
+                        Logger.Log.Info("User interaction monitoring disabled.");
+                    }
+                    else
+                    {
+                        MessageBox.Show("Failed to disable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        Logger.Log.Error("gRPC failed. Restarting the service.");
+                        Task.Run(() => Utilities.Utils.RestartService());
+                    }
                 }
             }
-            else
+            catch (Exception ex)
             {
-                if (GrpcClients.ServiceManagerGrpcApi.DisableUserInteractionMonitoring().success)
-                {
-                    Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Disabled;
-                    Logger.Log.Info("User interaction monitoring disabled.");
-                }
-                else
-                {
-                    MessageBox.Show("Failed to disable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    Logger.Log.Error("gRPC failed. Restarting the service.");
-                    Task.Run(() => Utilities.Utils.RestartService());
-                }
+                // The service refused or did not answer: the switch goes back to the stored setting.
+                Logger.Log.Error("Failed to change user interaction monitoring. Error: " + ex.Message);
+                UserInteractionMonitoringToggleButton.IsChecked = Global.Config.UserInteractionMonitoringSettings.Status == Service.Configuration.Config.UserInteractionMonitoringStastus.Enabled;
+                MessageBox.Show("Failed to change user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
         #endregion
