@@ -125,8 +125,7 @@ namespace LanraLix
                 }
                 catch (Exception e)
                 {
-                    _outputPipe.Close();
-                    _inputPipe.Close();
+                    Disconnect();
                     Logger.Log.Error("Something went wrong in connecting to Output Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true;
                     continue;
@@ -138,8 +137,7 @@ namespace LanraLix
                 }
                 catch (Exception e)
                 {
-                    _outputPipe.Close();
-                    _inputPipe.Close();
+                    Disconnect();
                     Logger.Log.Error("Something went wrong in writing init response to Output Pipe. Error: " + e.Message);
                     needToManuallyLoadDriver = true;
                     continue;

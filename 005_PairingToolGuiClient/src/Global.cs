@@ -342,9 +342,11 @@ namespace PairingToolGuiClient
             Status = ApplicationStatus.Downloading;
             Downloading = true;
             Log.Info("Downloading new version...");
+            bool downloaded = false;
             try
             {
                 Updater.Download();
+                downloaded = true;
                 Log.Info("New version downloaded.");
 
             }
@@ -355,15 +357,15 @@ namespace PairingToolGuiClient
                     "\n" + "Please check your internet connection and try again in a few minutes.",
                     "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Utilities.Utils.UpdateGlobalConfigs();
-                // Without a downloaded installer there is nothing to run.
-                Downloading = false;
-                Status = Status == ApplicationStatus.Downloading ? status : Status;
-                return;
             }
             try
             {
-                Log.Info("Running the installer...");
-                Updater.Install();
+                // Without a downloaded installer there is nothing to run.
+                if (downloaded)
+                {
+                    Log.Info("Running the installer...");
+                    Updater.Install();
+                }
             }
             catch (Exception ex)
             {
