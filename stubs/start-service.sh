@@ -7,7 +7,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 port=${1:-5080}
-bin=$root/002_Service/bin/Debug/net48
+bin=$root/Service/bin/Debug/net48
 
 started=
 if ! (echo > /dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
