@@ -41,7 +41,7 @@ namespace Service.ServiceManager
             _driverIOMutex = new Mutex(false);
             _driverReconnectingAllowed = true;
             _processingDriverDataAllowed = true;
-            _rpcService = new GrpcService(8338);
+            _rpcService = new GrpcService(Constants.GrpcPort);
 
             _powerManagementWatcher = new ManagementEventWatcher(new WqlEventQuery("Win32_PowerManagementEvent"));
             _powerManagementWatcher.EventArrived += new EventArrivedEventHandler(PowerEventArrived);
@@ -132,12 +132,12 @@ namespace Service.ServiceManager
         {
             try
             {
-                byte[] firstPacket = _driver.ReadBytes(64);
+                byte[] firstPacket = _driver.ReadBytes(CtapHid.PacketSize);
                 var fidoPacket = new CtapHid(firstPacket);
 
                 while (!CtapHidUtils.IsPacketReceivedCompletely(fidoPacket))
                 {   
-                    byte[] nextPacket = _driver.ReadBytes(64);
+                    byte[] nextPacket = _driver.ReadBytes(CtapHid.PacketSize);
                     fidoPacket.Append(nextPacket);
                 }
 
