@@ -384,15 +384,15 @@ namespace Service.SecurityKeys
             // first 6 characters are skipped in either case.
             if (string.IsNullOrEmpty(getInfo) || getInfo.Length < GET_INFO_MIN_LENGHT)
             {
-                getInfoByte = Utils.StringToByteArray(GETINFO.Substring(6));
+                getInfoByte = Utils.StringToByteArray(GETINFO.Substring(GET_INFO_START_INDEX));
             }
             else
             {
-                getInfoByte = Utils.StringToByteArray(getInfo.Substring(6));
+                getInfoByte = Utils.StringToByteArray(getInfo.Substring(GET_INFO_START_INDEX));
             }
 
-            // 0x90 is sent as the command byte, then the payload length in two bytes.
-            GetInfoResponse = new CtapHid(_channelID, (byte)0x90, (byte)(getInfoByte.Length >> 8), (byte)getInfoByte.Length, getInfoByte);
+            // CTAPHID_CBOR is sent as the command byte, then the payload length in two bytes.
+            GetInfoResponse = new CtapHid(_channelID, CtapHidUtils.Cbor, (byte)(getInfoByte.Length >> 8), (byte)getInfoByte.Length, getInfoByte);
         }
 
         /// <summary>
