@@ -492,13 +492,13 @@ namespace Service.SecurityKeys
                 return true;
             }
 
-            uint? userIdleTimeSeconds = UserInteractionMonitoring.GetUserIdleTime();
+            uint? userIdleTimeMs = UserInteractionMonitoring.GetUserIdleTime();
 
-            Logger.Log.Info($"User idle time: {userIdleTimeSeconds}");
+            Logger.Log.Info($"User idle time: {userIdleTimeMs}");
             
             // The compared setting here is the raw millisecond value, unlike the seconds
             // comparison above. A null idle time also counts as present.
-            if (userIdleTimeSeconds == null || userIdleTimeSeconds < ServiceManager.Service.GlobalConfig.UserInteractionMonitoringSettings.MaxAllowedUserIdleTime)
+            if (userIdleTimeMs == null || userIdleTimeMs < ServiceManager.Service.GlobalConfig.UserInteractionMonitoringSettings.MaxAllowedUserIdleTime)
             {
                 Task.Run(() =>
                 {
