@@ -74,8 +74,8 @@ namespace GrpcClients
             // there compare equal.
             return Token == config.Token &&
                    AppID == config.AppID &&
-                   (object)OBR == (object)config.OBR &&
-                   (object)PairedDevice == (object)config.PairedDevice &&
+                   OBR == config.OBR &&
+                   PairedDevice == config.PairedDevice &&
                    DriverStatus == config.DriverStatus;
         }
 

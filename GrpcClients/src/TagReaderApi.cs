@@ -248,7 +248,7 @@ namespace GrpcClients
         /// </summary>
         public static bool HasCachedID()
         {
-            return String.IsNullOrEmpty(s_instance._tagID) ? false : true;
+            return !String.IsNullOrEmpty(s_instance._tagID);
         }
     }
 }

@@ -345,15 +345,11 @@ namespace LanraLix
             p.Start();
             p.EnableRaisingEvents = true;
 
-            string deviceStatus;
-            deviceStatus = p.StandardOutput.ReadToEnd();
+            string deviceStatus = p.StandardOutput.ReadToEnd();
             p.Close();
 
 
-            if (deviceStatus.Contains(Constants.DriverStringName))
-                return true;
-            else
-                return false;
+            return deviceStatus.Contains(Constants.DriverStringName);
         }
 
         /// <summary>
@@ -380,8 +376,7 @@ namespace LanraLix
             p.Start();
             p.EnableRaisingEvents = true;
 
-            string deviceStatus;
-            deviceStatus = p.StandardOutput.ReadToEnd();
+            string deviceStatus = p.StandardOutput.ReadToEnd();
             p.Close();
 
             // Defaults to enabled. Only the exact text "Device is disabled" turns this false, so a

@@ -222,8 +222,7 @@ namespace PairingToolGuiClient.Pages
             try
             {
                 ShowLoading();
-                var res = api.GetNewQrCode();
-                return res;
+                return api.GetNewQrCode();
             }
             catch
             {

@@ -222,14 +222,12 @@ namespace PairingToolGuiClient.Pages
             ProxyBtn.Background = (Brush)new BrushConverter().ConvertFromString("#fff8f8f8");
             ProxyBtn.Foreground = (Brush)new BrushConverter().ConvertFromString(Properties.Resources.DaldaBexNormalRedColor);
             ProxyIcon.Foreground = (Brush)new BrushConverter().ConvertFromString(Properties.Resources.DaldaBexNormalRedColor);
-            ProxyIcon.Foreground = (Brush)new BrushConverter().ConvertFromString(Properties.Resources.DaldaBexNormalRedColor);
         }
 
         private void ProxyBtnMouseLeave(object sender, RoutedEventArgs e)
         {
             ProxyBtn.Background = (Brush)new BrushConverter().ConvertFromString("White");
             ProxyBtn.Foreground = (Brush)new BrushConverter().ConvertFromString("Black");
-            ProxyIcon.Foreground = (Brush)new BrushConverter().ConvertFromString("Black");
             ProxyIcon.Foreground = (Brush)new BrushConverter().ConvertFromString("Black");
         }
 

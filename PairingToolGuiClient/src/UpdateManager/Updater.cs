@@ -19,7 +19,7 @@ namespace PairingToolGuiClient.UpdateManager
         public static bool HasNewer()
         {
             var lastVersion = new Version(Api.GetLastVersion());
-            var currentVersion = new Version(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
             Log.Debug($"{currentVersion}, {lastVersion}\t{currentVersion.CompareTo(lastVersion)}");
 

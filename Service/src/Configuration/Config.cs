@@ -30,11 +30,7 @@ namespace Service.Configuration
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));
                 using FileStream stream = new FileStream(Config.GetConfigFileLocation(), FileMode.Open, FileAccess.Read, FileShare.Read);
-                var config = (Config)serializer.Deserialize(stream);
-                stream.Close();
-                stream.Dispose();
-
-                return config;
+                return (Config)serializer.Deserialize(stream);
             }
             catch (Exception e)
             {

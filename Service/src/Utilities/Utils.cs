@@ -42,13 +42,9 @@ namespace Service.Utilities
         /// </summary>
         public static string ByteArrayToString(byte[] byteArray)
         {
-            byte[] _byteArrayCopy = new byte[byteArray.Length];
-
-            Array.Copy(byteArray, _byteArrayCopy, byteArray.Length);
-
             StringBuilder hex = new StringBuilder(byteArray.Length * 2);
 
-            foreach (byte b in _byteArrayCopy)
+            foreach (byte b in byteArray)
             {
                 hex.AppendFormat("{0:x2}", b);
             }
