@@ -134,7 +134,7 @@ private ServiceManagerConfig _GetConfig()
 
             if (!status.Success)
             {
-                throw new Exception("[ServiceManagerGrpcApi.DisableSharedMode] " + status.Message);
+                throw new Exception("[ServiceManagerGrpcApi.UpdateDeviceInfo] " + status.Message);
 
             }
 
@@ -170,7 +170,7 @@ private ServiceManagerConfig _GetConfig()
             var obrStatus = s_instance._rpcClient.DisableOBR(new EmptyRequest());
             if (!obrStatus.Success)
             {
-                throw new Exception("[ServiceManagerGrpcApi.EnableOBR] " + obrStatus.Message);
+                throw new Exception("[ServiceManagerGrpcApi.DisableOBR] " + obrStatus.Message);
             }
 
             return new GRPCResponse(obrStatus.Success, obrStatus.Message);
@@ -190,7 +190,7 @@ private ServiceManagerConfig _GetConfig()
 
             if (!result.Success)
             {
-                throw new Exception("[ServiceManagerGrpcApi.EnableOBR] " + result.Message);
+                throw new Exception("[ServiceManagerGrpcApi.SetDevMode] " + result.Message);
             }
 
             return new GRPCResponse(result.Success, result.Message);

@@ -193,7 +193,7 @@ namespace Service.ServiceManager
 
         public override System.Threading.Tasks.Task<DisableOBRResponse> DisableOBR(EmptyRequest request, Grpc.Core.ServerCallContext context)
         {
-            Logger.Log.Info("gRPC task executed: DisdableOBR");
+            Logger.Log.Info("gRPC task executed: DisableOBR");
             try
             {
                 Service.GlobalConfig.OBR = null;
