@@ -6,7 +6,7 @@ using Config = Service.Configuration.Config;
 namespace Tests
 {
     /// <summary>
-    /// Each gRPC job through the service's GrpcService, called with the client library; each
+    /// Each gRPC call through the service's GrpcService, called with the client library; each
     /// change is checked in config.xml.
     /// </summary>
     [Collection("Service")]

@@ -15,10 +15,10 @@ namespace GrpcClients.Example
             foreach (string arg in args)
             {
                 string[] call = arg.Split(new[] { '=' }, 2);
-                string[] a = call.Length > 1 ? call[1].Split(',') : new string[0];
+                string[] arguments = call.Length > 1 ? call[1].Split(',') : new string[0];
                 try
                 {
-                    Console.WriteLine($"{call[0]}: {Call(call[0], a)}");
+                    Console.WriteLine($"{call[0]}: {Call(call[0], arguments)}");
                 }
                 catch (Exception e)
                 {
@@ -27,7 +27,7 @@ namespace GrpcClients.Example
             }
         }
 
-        private static string Call(string name, string[] a)
+        private static string Call(string name, string[] arguments)
         {
             switch (name)
             {
@@ -39,11 +39,11 @@ namespace GrpcClients.Example
                 case "EnableDriver": return Print(ServiceManagerGrpcApi.EnableDriver());
                 case "DisableDriver": return Print(ServiceManagerGrpcApi.DisableDriver());
                 case "UpdateDeviceInfo":
-                    return Print(ServiceManagerGrpcApi.UpdateDeviceInfo(new ServiceManagerGRPC.Device { DeviceID = a[0], Model = a.ElementAtOrDefault(1) ?? "", Name = a.ElementAtOrDefault(2) ?? "" }));
-                case "EnableOBR": return Print(ServiceManagerGrpcApi.EnableOBR(a[0], a.ElementAtOrDefault(1)));
+                    return Print(ServiceManagerGrpcApi.UpdateDeviceInfo(new ServiceManagerGRPC.Device { DeviceID = arguments[0], Model = arguments.ElementAtOrDefault(1) ?? "", Name = arguments.ElementAtOrDefault(2) ?? "" }));
+                case "EnableOBR": return Print(ServiceManagerGrpcApi.EnableOBR(arguments[0], arguments.ElementAtOrDefault(1)));
                 case "DisableOBR": return Print(ServiceManagerGrpcApi.DisableOBR());
-                case "SetDevMode": return Print(ServiceManagerGrpcApi.SetDevMode(a[0], a.ElementAtOrDefault(1) ?? ""));
-                case "EnableUserInteractionMonitoring": return Print(ServiceManagerGrpcApi.EnableUserInteractionMonitoring(a[0]));
+                case "SetDevMode": return Print(ServiceManagerGrpcApi.SetDevMode(arguments[0], arguments.ElementAtOrDefault(1) ?? ""));
+                case "EnableUserInteractionMonitoring": return Print(ServiceManagerGrpcApi.EnableUserInteractionMonitoring(arguments[0]));
                 case "DisableUserInteractionMonitoring": return Print(ServiceManagerGrpcApi.DisableUserInteractionMonitoring());
                 case "Read": return TagReaderApi.Read() ?? "(no tag id)";
                 case "GetStatus": return String.Join("; ", TagReaderApi.GetStatus().Select(r => r.ApiName + ": " + String.Join(", ", r.Devices)));
