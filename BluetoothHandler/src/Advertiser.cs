@@ -32,7 +32,7 @@ namespace BluetoothHandler
             _advertisingDataGeneratorTimer = new Timer();
 
             _advertisingWatchDogTimer.Elapsed += new ElapsedEventHandler(OnAdvertisingTimeExceeded);
-            _advertisingDataGeneratorTimer.Elapsed += new ElapsedEventHandler(_advertisingDataGeneratorTimerTimeout);
+            _advertisingDataGeneratorTimer.Elapsed += new ElapsedEventHandler(OnAdvertisingDataGeneratorTimerTimeout);
         }
 
 
@@ -47,7 +47,7 @@ namespace BluetoothHandler
             Log.Info("Bluetooth advertising stopped.");
         }
 
-        private void _advertisingDataGeneratorTimerTimeout(object sender, EventArgs args)
+        private void OnAdvertisingDataGeneratorTimerTimeout(object sender, EventArgs args)
         {
             _advertisingWatchDogTimer.Stop();
             Log.Info("Bluetooth advertising stopped.");

@@ -46,13 +46,13 @@ namespace GrpcClients
         public UserInteractionMonitoring UserInteractionMonitoringSettings { get; set; }
 
         public ServiceManagerConfig(string token, string appID, Device pairedDevice, OBRData oBR, 
-            DriverStatusType isDriverEnabled, DevSettings dev, UserInteractionMonitoring userInteractionMnitoringSettings)
+            DriverStatusType driverStatus, DevSettings dev, UserInteractionMonitoring userInteractionMnitoringSettings)
         {
             this.Token = token;
             this.AppID = appID;
             this.PairedDevice = pairedDevice;
             this.OBR = oBR;
-            this.DriverStatus = isDriverEnabled;
+            this.DriverStatus = driverStatus;
             this.Dev = dev;
             this.UserInteractionMonitoringSettings = userInteractionMnitoringSettings;
         }
